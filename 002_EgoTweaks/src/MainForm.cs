@@ -33,7 +33,9 @@ namespace EgoTweaks
             DoubleBuffered = true;
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
-            float scale = Native.DpiAtCursor(DeviceDpi) / 96f;
+            // The screen's DPI is the fallback; Mono's Windows Forms has no DeviceDpi.
+            float scale;
+            using (Graphics screen = Graphics.FromHwnd(IntPtr.Zero)) { scale = Native.DpiAtCursor((int)screen.DpiX) / 96f; }
             // Grip scales with DPI but never drops below 4 px; at 144 DPI the scale is 1.5 and
             // grip is 8.
             grip = Math.Max(4, (int)Math.Round(5f * scale));
