@@ -17,6 +17,12 @@ namespace EgoTweaks.Tests
             return reply["result"] as Dictionary<string, object>;
         }
 
+        private static string Error(Dictionary<string, object> reply)
+        {
+            Assert.False((bool)reply["ok"]);
+            return (string)reply["error"];
+        }
+
         private static bool IsOn(Run run, string id, params object[] exe)
         {
             var list = (object[])run.Ask("tweaks", exe)["result"];
@@ -113,13 +119,9 @@ namespace EgoTweaks.Tests
             using (var run = new Run())
             {
                 run.Start(App);
-                foreach (var ask in new[] { new object[] { "apply", "no-such-tweak" }, new object[] { "apply", "gpu-high" }, new object[] { "nope" } })
-                {
-                    var reply = run.Ask((string)ask[0], ask.Skip(1).ToArray());
-                    Assert.False((bool)reply["ok"]);
-                    Assert.False(string.IsNullOrEmpty((string)reply["error"]));
-                }
-                Assert.Equal("Unknown request: nope", run.Ask("nope")["error"]);
+                Assert.Equal("Unknown tweak: no-such-tweak", Error(run.Ask("apply", "no-such-tweak")));
+                Assert.Equal("Choose the game’s .exe first.", Error(run.Ask("apply", "gpu-high")));
+                Assert.Equal("Unknown request: nope", Error(run.Ask("nope")));
                 Ok(run.Ask("win", "close"));
                 Assert.Equal(0, run.Exit());
             }
