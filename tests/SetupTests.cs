@@ -51,5 +51,17 @@ namespace EgoTweaks.Tests
                 Assert.Contains("rmdir /q /s \"" + dir + "\"", run.Stderr);
             }
         }
+
+        [Fact]
+        public void Silent_uninstall_that_cannot_finish_exits_with_1_and_no_dialog()
+        {
+            using (var run = new Run())
+            {
+                // With no temp folder the helper script cannot be written.
+                Directory.Delete(Path.Combine(run.Home, "tmp"));
+                run.Start(Run.Built("001_part", "FennetoUninstall.exe"), "/S");
+                Assert.Equal(1, run.Exit());
+            }
+        }
     }
 }

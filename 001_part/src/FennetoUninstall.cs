@@ -40,7 +40,8 @@ public static class FennetoUninstall {
         }
 
         if (isRunning()) {
-            MessageBox.Show("FennetoTweaks is still open. Close it first, then run this again.",
+            Environment.ExitCode = 1;
+            if (!silent) MessageBox.Show("FennetoTweaks is still open. Close it first, then run this again.",
                 "Remove FennetoTweaks", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
@@ -49,15 +50,17 @@ public static class FennetoUninstall {
             DeleteRegistryEntry();
             DeleteShortcuts();
             DeleteFolder();
-            // Runs last, only after the steps above finished without throwing, because it starts
-            // the process that deletes this executable.
-            EscapeSelf();
             if (!silent)
                 MessageBox.Show("FennetoTweaks has been removed.\n\nYour backup file is still in your " +
                     "AppData folder if you ever need it.",
                     "Remove FennetoTweaks", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            // Runs last, only after the steps above finished without throwing and the last message
+            // was closed, because it starts the process that waits a few seconds for this one to
+            // go and then deletes this executable.
+            EscapeSelf();
         } catch (Exception ex) {
-            MessageBox.Show("Removal stopped:\n\n" + ex.Message,
+            Environment.ExitCode = 1;
+            if (!silent) MessageBox.Show("Removal stopped:\n\n" + ex.Message,
                 "Remove FennetoTweaks", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
@@ -123,6 +126,8 @@ public static class FennetoUninstall {
         string appDir = AppDir.Replace("%", "%%");
         string body =
             "@echo off\r\n" +
+            // cmd reads the script in the console code page; UTF-8 keeps non-ASCII paths whole.
+            "chcp 65001 >nul\r\n" +
             "ping -n 6 127.0.0.1 >nul\r\n" +
             "del /f /q \"" + self + "\" >nul 2>&1\r\n" +
             "if exist \"" + self + "\" ping -n 6 127.0.0.1 >nul & del /f /q \"" + self + "\" >nul 2>&1\r\n" +

@@ -174,6 +174,8 @@ public static class FennetoSetup
 
         if (form.ShowDialog() == DialogResult.OK)
         {
+            // Install closes the dialog; it is shown again to carry the progress while installing.
+            form.Show();
             install.Enabled = false;
             cancel.Enabled  = false;
             bar.Style = ProgressBarStyle.Marquee;
@@ -328,7 +330,8 @@ public static class FennetoSetup
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
             {
                 if (stream == null) return null;
-                return Image.FromStream(stream);
+                // The image keeps reading its stream, so a copy is returned before the stream closes.
+                using (Image image = Image.FromStream(stream)) return new Bitmap(image);
             }
         }
         catch (Exception) { return null; }
