@@ -9,7 +9,7 @@ namespace EgoTweaks.Tests
     public class AppTests
     {
         private const string Mouse = @"Control Panel\Mouse";
-        private static readonly string App = Run.Built("002_EgoTweaks", "FennetoTweaks.exe");
+        private static readonly string App = Run.Built("EgoTweaks", "FennetoTweaks.exe");
 
         private static Dictionary<string, object> Ok(Dictionary<string, object> reply)
         {

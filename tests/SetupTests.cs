@@ -12,11 +12,11 @@ namespace EgoTweaks.Tests
             {
                 string log = Path.Combine(run.Home, "setup.log");
                 string dir = Path.Combine(run.LocalData, "Programs", "FennetoTweaks");
-                run.Start(Run.Built("003_part", "FennetoSetup.exe"), "/S", "/LOG=" + log);
+                run.Start(Run.Built("FennetoSetup", "FennetoSetup.exe"), "/S", "/LOG=" + log);
                 // Mono has no WScript.Shell, so the Start menu shortcut is where setup stops here.
                 Assert.Equal(1, run.Exit());
-                Assert.Equal(File.ReadAllBytes(Run.Built("002_EgoTweaks", "FennetoTweaks.exe")), File.ReadAllBytes(Path.Combine(dir, "FennetoTweaks.exe")));
-                Assert.Equal(File.ReadAllBytes(Run.Built("001_part", "FennetoUninstall.exe")), File.ReadAllBytes(Path.Combine(dir, "uninstall.exe")));
+                Assert.Equal(File.ReadAllBytes(Run.Built("EgoTweaks", "FennetoTweaks.exe")), File.ReadAllBytes(Path.Combine(dir, "FennetoTweaks.exe")));
+                Assert.Equal(File.ReadAllBytes(Run.Built("FennetoUninstall", "FennetoUninstall.exe")), File.ReadAllBytes(Path.Combine(dir, "uninstall.exe")));
                 string text = File.ReadAllText(log);
                 Assert.Contains("target " + dir, text);
                 Assert.Contains("application -> ", text);
@@ -41,7 +41,7 @@ namespace EgoTweaks.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(backup));
                 File.WriteAllText(backup, "{}");
 
-                run.Start(Run.Built("001_part", "FennetoUninstall.exe"), "/S");
+                run.Start(Run.Built("FennetoUninstall", "FennetoUninstall.exe"), "/S");
                 Assert.Equal(0, run.Exit());
                 Assert.False(Directory.Exists(dir));
                 Assert.False(File.Exists(shortcut));
@@ -59,7 +59,7 @@ namespace EgoTweaks.Tests
             {
                 // With no temp folder the helper script cannot be written.
                 Directory.Delete(Path.Combine(run.Home, "tmp"));
-                run.Start(Run.Built("001_part", "FennetoUninstall.exe"), "/S");
+                run.Start(Run.Built("FennetoUninstall", "FennetoUninstall.exe"), "/S");
                 Assert.Equal(1, run.Exit());
             }
         }

@@ -1,4 +1,4 @@
-/* Stand-in for the two kernel32.dll calls of 002_EgoTweaks/src/Native.cs, from Linux's own figures.
+/* Stand-in for the two kernel32.dll calls of EgoTweaks/src/Native.cs, from Linux's own figures.
    Mono reaches it through the dllmap in app.config. */
 #include <stdio.h>
 #include <stdint.h>
