@@ -207,7 +207,7 @@ namespace EgoTweaks
                         else if (action == "close") { BeginInvoke(new Action(Close)); }
                         return Done(true);
                     }
-                case "info": return Done(new Dictionary<string, object> { ["version"] = "1.2.0", ["backupPath"] = HostCore.BackupPath() });
+                case "info": return Done(new Dictionary<string, object> { ["version"] = Program.Version, ["backupPath"] = HostCore.BackupPath() });
                 case "usage": return Task.Run(() => (object)Native.Usage());
                 case "pickExe":
                     {
