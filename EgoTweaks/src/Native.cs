@@ -132,7 +132,7 @@ namespace EgoTweaks
                     {
                         // Busy share is one minus the idle share of elapsed time; idle 300 of 1000
                         // ticks gives 70 percent.
-                        double busy = 1.0 - (double)(idle.Value - lastIdle) / (double)(total - lastTotal);
+                        double busy = 1.0 - (double)(idle.Value - lastIdle) / (total - lastTotal);
                         // The result is clamped to 0 to 100.
                         cpu = Math.Max(0.0, Math.Min(100.0, busy * 100.0));
                     }
