@@ -57,7 +57,7 @@ public static class FennetoUninstall {
             // Runs last, only after the steps above finished without throwing and the last message
             // was closed, because it starts the process that waits a few seconds for this one to
             // go and then deletes this executable.
-            EscapeSelf();
+            DeleteSelfAfterExit();
         } catch (Exception ex) {
             Environment.ExitCode = 1;
             if (!silent) MessageBox.Show("Removal stopped:\n\n" + ex.Message,
@@ -118,7 +118,7 @@ public static class FennetoUninstall {
     // Windows will not delete a running executable, so finish from a detached
     // helper that waits a few seconds for this process to go. It is written to
     // %TEMP%, never to the folder being removed.
-    static void EscapeSelf() {
+    static void DeleteSelfAfterExit() {
         string cleanup = Path.Combine(Path.GetTempPath(),
             "fenneto-uninstall-" + Guid.NewGuid().ToString("N") + ".cmd");
         // Doubling % stops cmd from expanding it as a variable inside the script's quoted paths.
